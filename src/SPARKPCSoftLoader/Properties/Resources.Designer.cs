@@ -1,0 +1,26 @@
+namespace SPARKPCSoftLoader.Properties {
+    
+    
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    internal class Resources {
+        
+        private static global::System.Resources.ResourceManager resourceMan;
+        
+        internal static global::System.Resources.ResourceManager ResourceManager {
+            get {
+                if (object.ReferenceEquals(resourceMan, null)) {
+                    resourceMan = new global::System.Resources.ResourceManager("SPARKPCSoftLoader.Properties.Resources", typeof(Resources).Assembly);
+                }
+                return resourceMan;
+            }
+        }
+        
+        internal static global::System.Drawing.Bitmap CT_GarviRo_3D_Master_Flat_Resize {
+            get {
+                return ((global::System.Drawing.Bitmap)(ResourceManager.GetObject("CT_GarviRo_3D_Master_Flat_Resize")));
+            }
+        }
+    }
+}
