@@ -154,6 +154,38 @@ namespace SPARKPCSoftLoader
         public MainForm()
         {
             InitializeComponent();
+
+            // Mono never raises SerialPort.DataReceived, so there a background thread plays the
+            // part of the Windows event thread and hands arriving bytes to the same handler.
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                Thread serialPortPolling = new Thread(PollSerialPort);
+                serialPortPolling.IsBackground = true;
+                serialPortPolling.Start();
+            }
+        }
+
+        /*! \fn private void PollSerialPort()
+         *  \brief Under Mono, call the DataReceived handler while the open port has bytes to read
+         *  \return None
+         */
+        private void PollSerialPort()
+        {
+            while (true)
+            {
+                Thread.Sleep(10);
+                try
+                {
+                    if (serialPort_com.IsOpen && serialPort_com.BytesToRead > 0)
+                    {
+                        serialPort_com_DataReceived(serialPort_com, null);
+                    }
+                }
+                catch
+                {
+                    // The port can be closed by another thread at any moment.
+                }
+            }
         }
 
         /*! \fn private void MainForm_Load(System.Object sender, System.EventArgs e)
@@ -1938,8 +1970,9 @@ namespace SPARKPCSoftLoader
 
             foreach (string port in ports)
             {
-                //If the port list contains COM1 or COM2, it's a port listing.
-                if (port.Length == 4)
+                //If the port list contains COM1 or COM2, it's a port listing. A Unix device path
+                //such as /dev/ttyUSB0 is kept whole.
+                if (port.Length == 4 || port.StartsWith("/"))
                 {
                     comboBox_Port.Items.Add(port);
                 }
