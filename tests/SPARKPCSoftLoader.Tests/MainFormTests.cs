@@ -1,3 +1,6 @@
+using System;
+using System.IO.Ports;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -6,7 +9,7 @@ namespace SPARKPCSoftLoader.Tests
     public class MainFormTests
     {
         [Fact]
-        public void ShownFormHasLogoIconAndVersionInTitle()
+        public void ShownFormHasLogoIconVersionAndWholePortNames()
         {
             using (MainForm form = new MainForm())
             {
@@ -15,6 +18,9 @@ namespace SPARKPCSoftLoader.Tests
 
                 Assert.NotNull(((Label)form.Controls.Find("label_logo", true)[0]).Image);
                 Assert.Equal("FenbeDex V1.0.0", form.Text);
+                ComboBox ports = (ComboBox)form.Controls.Find("comboBox_Port", true)[0];
+                Assert.Equal(SerialPort.GetPortNames().Distinct().OrderBy(port => port, StringComparer.Ordinal),
+                             ports.Items.Cast<string>().OrderBy(port => port, StringComparer.Ordinal));
                 form.Close();
             }
         }
