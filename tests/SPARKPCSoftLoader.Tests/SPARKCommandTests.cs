@@ -60,26 +60,25 @@ namespace SPARKPCSoftLoader.Tests
         [Fact]
         public void RequestsSendTheirFrames()
         {
-            Exchange(port => commands.CheckIfSparkConnected(port, ref productType), Answer(0xAE, Text("ProMark700")));
-            Assert.Equal(SPARKCommand.CommandResultsEnum.OK, Exchange(commands.RequestReset, Ack));
-            Assert.Equal(SPARKCommand.CommandResultsEnum.OK, Exchange(commands.SwitchOFFLeds, Ack));
-            Assert.Equal(SPARKCommand.CommandResultsEnum.OK, Exchange(port => commands.RequestStopAllOutput(port, 1), Ack));
-            Exchange(commands.RequestAutoTest, Answer(0xB2, new byte[] { 0, 0 }));
-            Exchange(commands.RequestPowerTemp, Answer(0xAA, new byte[] { 0, 0, 25, 80 }));
-            Exchange(commands.RequestOptions, Ack);
-            Exchange(commands.RequestBreakRets, Text("PRODUCT,ProMark700,VERSION,2.10,08/10/09,"), Answer(0xB6, Text("VERSION,5.3,12/25/13,CORE_VER,1.09,")));
+            SPARKCommand.CommandResultsEnum[] results =
+            {
+                Exchange(commands.RequestReset, Ack),
+                Exchange(commands.SwitchOFFLeds, Ack),
+                Exchange(port => commands.RequestStopAllOutput(port, 1), Ack),
+                Exchange(commands.RequestAutoTest, Answer(0xB2, new byte[] { 0, 0 })),
+                Exchange(commands.RequestPowerTemp, Answer(0xAA, new byte[] { 0, 0, 25, 80 })),
+                Exchange(commands.RequestOptions, new byte[] { 0x02, 0x00, 0x4B, 0x00, 0x4B, 0x03 }),
+            };
 
+            Assert.All(results, result => Assert.Equal(SPARKCommand.CommandResultsEnum.OK, result));
             Assert.Equal(new[]
             {
-                "02-00-99-02-0A-AE-53-03",
                 "02-00-99-02-0A-B1-56-03",
                 "02-00-99-04-0A-B5-01-00-5D-03",
                 "02-00-64-0D-00-00-00-03-00-01-00-07-04-00-01-00-00-81-03",
                 "02-00-99-02-0A-B2-57-03",
                 "02-00-99-02-0A-AA-4F-03",
                 "02-00-4A-00-4A-03",
-                "02-00-6F-00-6F-03",
-                "02-00-99-02-0A-B6-5B-03",
             }, sent.Select(frame => BitConverter.ToString(frame)));
         }
 
@@ -91,6 +90,7 @@ namespace SPARKPCSoftLoader.Tests
         {
             Assert.Equal(connected, Exchange(port => commands.CheckIfSparkConnected(port, ref productType), Answer(0xAE, Text(id))));
             Assert.Equal(product, productType);
+            Assert.Equal(new byte[] { 0x02, 0x00, 0x99, 0x02, 0x0A, 0xAE, 0x53, 0x03 }, sent[0]);
         }
 
         [Fact]
@@ -101,6 +101,8 @@ namespace SPARKPCSoftLoader.Tests
                 Answer(0xB6, Text("VERSION,5.3,12/25/13,CORE_VER,1.09;")));
 
             Assert.Equal(SPARKCommand.CommandResultsEnum.OK, result);
+            Assert.Equal(new byte[] { 0x02, 0x00, 0x6F, 0x00, 0x6F, 0x03 }, sent[0]);
+            Assert.Equal(new byte[] { 0x02, 0x00, 0x99, 0x02, 0x0A, 0xB6, 0x5B, 0x03 }, sent[1]);
             Assert.Equal("2.10 (" + new DateTime(2009, 8, 10).ToString("d MMM yyyy") + ")", commands.VersionMSLFW);
             Assert.Equal("5.3 (" + new DateTime(2013, 12, 25).ToString("d MMM yyyy") + ")", commands.VersionBDFW);
             Assert.False(commands.Monitor);
