@@ -156,13 +156,13 @@ class Receiver:
             try:
                 record = bytes.fromhex(line[1:].decode())
             except ValueError:
-                record = b"\x01"
-            if sum(record) & 0xFF != 0:
+                record = None
+            if record is None or sum(record) & 0xFF != 0:
                 self.log("line %d: bad checksum" % self.lines)
                 self.mode = "bootloader"
                 return b"BadChk\r\n"
             if len(record) >= 4 and record[3] == 0x01:
-                self.log("line %d: end record, %d lines programmed: rebooting" % (self.lines, self.lines))
+                self.log("line %d: end record, rebooting" % self.lines)
                 self.mode = "application"
                 self.answers_commands = True
                 return b"End\r\n"
