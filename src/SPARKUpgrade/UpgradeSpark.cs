@@ -154,7 +154,7 @@ namespace SPARKUpgrade
         /// <summary>
         /// Runs gzip.exe from this assembly's folder with -c, so the decompressed data arrives on
         /// standard output and is copied into FWSPARK.bin in resultPath. Returns false when the
-        /// process will not start or nothing at all was written.
+        /// process will not start, gzip reports an error or nothing at all was written.
         /// </summary>
         bool DecompressFile(string completeUpgradeFileName, string resultPath)
         {
@@ -181,8 +181,9 @@ namespace SPARKUpgrade
 			// Get the output stream from gzip process
             Stream streamFromGZIP = gzipProcess.StandardOutput.BaseStream;
 			
-			// Open output file to write decompressed file
-			FileStream outputFileStreamWriter = File.OpenWrite( Path.Combine(resultPath, this.FirmwareSPARKName) );
+			// Open output file to write decompressed file, emptied first so that no byte of an
+			// earlier, longer package is left behind
+			FileStream outputFileStreamWriter = File.Create( Path.Combine(resultPath, this.FirmwareSPARKName) );
 						
 			// Reads until Read returns 0, which happens only when gzip closes its output, so the
 			// whole stream is copied whatever size the chunks come in.
@@ -203,9 +204,15 @@ namespace SPARKUpgrade
 			streamFromGZIP.Close();
             outputFileStreamWriter.Close();
 
+            // gzip exits with 1 on an error, such as a corrupt or cut archive whose output is only
+            // partial, and with 2 on a mere warning, such as trailing garbage after a whole one.
+            gzipProcess.WaitForExit();
+            int gzipExitCode = gzipProcess.ExitCode;
+            gzipProcess.Close();
+
             // An empty output counts as failure, because gzip writes nothing to standard output
             // when the input cannot be decompressed.
-            if (outputFileLenght == 0)
+            if (outputFileLenght == 0 || gzipExitCode == 1)
             {
                 return false;
             }
@@ -264,6 +271,7 @@ namespace SPARKUpgrade
 
             if (i == -1)
             {
+                InputFileStream.Close();
                 return SPARKUpgradeType.Failed;
             }
 
@@ -444,10 +452,13 @@ namespace SPARKUpgrade
                 i++;
             }
 
-            // Unlike the loops above, this writes even when the input ended (j == -1), and then
-            // stores 0xFF as a trailing byte.
-            bytes[i] = (byte)j;
-            i++;
+            // Unlike the loops above, the input may end here (j == -1): the line is then written
+            // without a line feed.
+            if (j != -1)
+            {
+                bytes[i] = (byte)j;
+                i++;
+            }
 
             MSLFileLStream.Write(bytes, 0, i);
 

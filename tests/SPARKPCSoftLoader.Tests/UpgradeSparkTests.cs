@@ -72,6 +72,16 @@ namespace SPARKPCSoftLoader.Tests
         }
 
         [Fact]
+        public void SmallerPackageAfterALongerOneLeavesNoOldBytesInTheBDImage()
+        {
+            upgrade.ProcessSPARKFirmware(Package(Concat(Ascii(Header), Ascii(MSLBlock), BDData, BDData)), folder);
+
+            Assert.Equal(UpgradeSpark.SPARKFirmwareState.OK, upgrade.ProcessSPARKFirmware(Package(Concat(Ascii(Header), Ascii(MSLBlock), BDData)), folder));
+
+            Assert.Equal(BDData, File.ReadAllBytes(Path.Combine(folder, "FWBD.timg")));
+        }
+
+        [Fact]
         public void MSLOnlyPackageWritesNoBDImage()
         {
             string package = Package(Ascii(Header + MSLBlock));
@@ -101,6 +111,18 @@ namespace SPARKPCSoftLoader.Tests
         public void EmptyPackageFailsToDecompress()
         {
             string package = Package(new byte[0], false);
+
+            Assert.Equal(UpgradeSpark.SPARKFirmwareState.DecompressFailed, upgrade.ProcessSPARKFirmware(package, folder));
+        }
+
+        [Fact]
+        public void CutPackageFailsToDecompress()
+        {
+            byte[] bd = new byte[200000];
+            new Random(1).NextBytes(bd);
+            string package = Package(Concat(Ascii(Header), Ascii(MSLBlock), bd));
+            using (FileStream file = File.OpenWrite(package))
+                file.SetLength(file.Length / 2);
 
             Assert.Equal(UpgradeSpark.SPARKFirmwareState.DecompressFailed, upgrade.ProcessSPARKFirmware(package, folder));
         }
