@@ -115,10 +115,11 @@ class Receiver:
             return command_answer(request, text.encode())
         if request == 0xAA:
             self.log("power: battery %d%%" % self.battery)
-            return command_answer(request, [0, 0, 25, self.battery])
+            # power source (below 50: on battery), two bytes, battery capacity, two bytes
+            return command_answer(request, [0, 0, 25, self.battery, 0, 0])
         if request == 0xB2:
             self.log("autotest passed")
-            return command_answer(request, [0, 0, 0])
+            return command_answer(request, [0, 0, 0, 0, 0, 0, 0])
         if request == 0xB5:
             self.log("LEDs off")
             return bytes([ACK])

@@ -129,13 +129,14 @@ namespace SPARKPCSoftLoader
         /// </summary>
         public void Initialize()
         {
-            // Call before querying another receiver so that the monitor and beta flags and the BD
-            // version from the previous one do not carry over.
+            // Call before querying another receiver so that the monitor and beta flags and the
+            // versions from the previous one do not carry over.
             commandStatus = CommandStatusEnum.None;
             answerLength = 0;
             errorMessage = "";
             monitor = false;
             betaBomb = false;
+            versionMSLFW = "";
             versionBDFW = "";
         }
 
@@ -162,6 +163,7 @@ namespace SPARKPCSoftLoader
                     while ((stream.BytesToRead > 0) && (answerLength < answer.Length))
                         answer[answerLength++] = (byte)stream.ReadByte();
 
+                    commandStatus = CommandStatusEnum.Received;
                     exit = true;
                 }
                 catch (System.InvalidOperationException ex)
@@ -171,7 +173,6 @@ namespace SPARKPCSoftLoader
                 }
                 finally
                 {
-                    commandStatus = CommandStatusEnum.Received;
                     exit = true;
                 }
 
@@ -199,7 +200,7 @@ namespace SPARKPCSoftLoader
             if (!GetAnswer())
                 return (false);
 
-            if ((Answer[6] != 0x50) && (Answer[7] != 0x72) && (Answer[8] != 0x6F) && (Answer[9] != 0x4D) && (Answer[10] != 0x61) && (Answer[11] != 0x72) && (Answer[12] != 0x6B) && (Answer[13] != 0x37) && (Answer[14] != 0x30) && (Answer[15] != 0x30) && (Answer[6] != 0x4D) && (Answer[7] != 0x4D) && (Answer[8] != 0x33) && (Answer[9] != 0x30) && (Answer[10] != 0x30))
+            if (((Answer[6] != 0x50) || (Answer[7] != 0x72) || (Answer[8] != 0x6F) || (Answer[9] != 0x4D) || (Answer[10] != 0x61) || (Answer[11] != 0x72) || (Answer[12] != 0x6B) || (Answer[13] != 0x37) || (Answer[14] != 0x30) || (Answer[15] != 0x30)) && ((Answer[6] != 0x4D) || (Answer[7] != 0x4D) || (Answer[8] != 0x33) || (Answer[9] != 0x30) || (Answer[10] != 0x30)))
             {
                 productTypes = MainForm.ProductTypesEnum.NONE;
                 return (false);
@@ -208,8 +209,6 @@ namespace SPARKPCSoftLoader
             // Set product type received from spark
             if ((Answer[6] == 0x4D) && (Answer[7] == 0x4D) && (Answer[8] == 0x33) && (Answer[9] == 0x30) && (Answer[10] == 0x30))
             {
-                // When neither sequence matches, productTypes keeps the value the caller passed
-                // in.
                 productTypes = MainForm.ProductTypesEnum.MM300;
             }
             else if ((Answer[6] == 0x50) && (Answer[7] == 0x72) && (Answer[8] == 0x6F) && (Answer[9] == 0x4D) && (Answer[10] == 0x61) && (Answer[11] == 0x72) && (Answer[12] == 0x6B) && (Answer[13] == 0x37) && (Answer[14] == 0x30) && (Answer[15] == 0x30))
@@ -248,7 +247,7 @@ namespace SPARKPCSoftLoader
             if (!GetAnswer())
                 return (CommandResultsEnum.NoAnswer);
 
-            if ((Answer[0] != 2) && (Answer[1] != 0) && (Answer[2] != 0x99) && (Answer[3] != 0x09) && (Answer[4] != 0x0A) && (Answer[5] != 0xB3))
+            if ((Answer[0] != 2) || (Answer[1] != 0) || (Answer[2] != 0x99) || (Answer[3] != 0x09) || (Answer[4] != 0x0A) || (Answer[5] != 0xB3))
                 return (CommandResultsEnum.BadAnswer);
 
             return (CommandResultsEnum.OK);
@@ -274,7 +273,7 @@ namespace SPARKPCSoftLoader
              * DATA - (uint8_t)Antenna short status (not to be used)
              * DATA - (uint8_t)Antenna open/missing status (not to be used)
             */
-            if ((Answer[0] != 2) && (Answer[1] != 0) && (Answer[2] != 0x99) && (Answer[3] != 0x08) && (Answer[4] != 0x0A) && (Answer[5] != 0xAB))
+            if ((Answer[0] != 2) || (Answer[1] != 0) || (Answer[2] != 0x99) || (Answer[3] != 0x08) || (Answer[4] != 0x0A) || (Answer[5] != 0xAB))
                 return (CommandResultsEnum.BadAnswer);
 
             return (CommandResultsEnum.OK);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -65,8 +66,8 @@ namespace SPARKPCSoftLoader.Tests
                 Exchange(commands.RequestReset, Ack),
                 Exchange(commands.SwitchOFFLeds, Ack),
                 Exchange(port => commands.RequestStopAllOutput(port, 1), Ack),
-                Exchange(commands.RequestAutoTest, Answer(0xB2, new byte[] { 0, 0 })),
-                Exchange(commands.RequestPowerTemp, Answer(0xAA, new byte[] { 0, 0, 25, 80 })),
+                Exchange(commands.RequestAutoTest, Answer(0xB2, new byte[7])),
+                Exchange(commands.RequestPowerTemp, Answer(0xAA, new byte[] { 0, 0, 25, 80, 0, 0 })),
                 Exchange(commands.RequestOptions, new byte[] { 0x02, 0x00, 0x4B, 0x00, 0x4B, 0x03 }),
             };
 
@@ -86,6 +87,7 @@ namespace SPARKPCSoftLoader.Tests
         [InlineData("ProMark700", true, MainForm.ProductTypesEnum.PM700)]
         [InlineData("MM300", true, MainForm.ProductTypesEnum.MM300)]
         [InlineData("XYZ#$%&'()", false, MainForm.ProductTypesEnum.NONE)]
+        [InlineData("ProMark500", false, MainForm.ProductTypesEnum.NONE)]
         public void CheckIfSparkConnectedTellsTheProduct(string id, bool connected, MainForm.ProductTypesEnum product)
         {
             Assert.Equal(connected, Exchange(port => commands.CheckIfSparkConnected(port, ref productType), Answer(0xAE, Text(id))));
@@ -156,6 +158,33 @@ namespace SPARKPCSoftLoader.Tests
         public void WrongReplyIsABadAnswer()
         {
             Assert.Equal(SPARKCommand.CommandResultsEnum.BadAnswer, Exchange(commands.RequestReset, new byte[] { 0x15 }));
+        }
+
+        [Fact]
+        public void ReplyFrameWithOneWrongByteIsABadAnswer()
+        {
+            byte[] autoTest = Answer(0xB2, new byte[7]);
+            autoTest[5] = 0xB2;
+            byte[] power = Answer(0xAA, new byte[6]);
+            power[3] = 0x06;
+
+            Assert.Equal(SPARKCommand.CommandResultsEnum.BadAnswer, Exchange(commands.RequestAutoTest, autoTest));
+            Assert.Equal(SPARKCommand.CommandResultsEnum.BadAnswer, Exchange(commands.RequestPowerTemp, power));
+        }
+
+        [Fact]
+        public async Task PortLostWhileReadingTheReplyGivesNoAnswer()
+        {
+            Task<SPARKCommand.CommandResultsEnum> running = Task.Run(() => commands.RequestReset(line.Port));
+            line.Read();
+            line.Write(Ack);
+            Thread reading = new Thread(() => commands.ReadAnswer(line.Port));
+            reading.Start();
+            Thread.Sleep(100);
+            line.Port.Close();
+            reading.Join();
+
+            Assert.Equal(SPARKCommand.CommandResultsEnum.NoAnswer, await running);
         }
 
         [Fact]
