@@ -315,7 +315,9 @@ namespace SPARKPCSoftLoader
             //---------------------------------------------------------------
             // Save port
             //---------------------------------------------------------------
-            serialPort_com.PortName = (string)comboBox_Port.SelectedItem;
+            // With no port selected, the SerialPort keeps its own name, and opening that port
+            // reports the error.
+            serialPort_com.PortName = (string)comboBox_Port.SelectedItem ?? serialPort_com.PortName;
             // WriteLine and ReadLine on this port use CR LF, the same terminator the receive
             // buffer splits on.
             serialPort_com.NewLine = "\r\n";
@@ -416,7 +418,7 @@ namespace SPARKPCSoftLoader
 
                 try
                 {
-                    log = new StreamWriter(System.IO.Path.Combine(LogFilePath, LogFileName));
+                    log = TextWriter.Synchronized(new StreamWriter(System.IO.Path.Combine(LogFilePath, LogFileName)));
                 }
                 catch (Exception ex)
                 {
@@ -1489,7 +1491,7 @@ namespace SPARKPCSoftLoader
                         log.WriteLine(DateTime.Now.ToLongTimeString() + ": " + errorMessage);
                     }
                     MessageBox.Show(errorMessage, "FenbeDex error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    EnableGUI(true);
+                    this.BeginInvoke(new Action<bool>(EnableGUI), true);
                     myBDUpgrade.BdUpgradeErrorCode = -100;
                     mySparkUpgrade.WaitReboot = false;
                     return;
@@ -1795,6 +1797,7 @@ namespace SPARKPCSoftLoader
                     if (!myBDUpgrade.BdProcess.HasExited)
                     {
                         myBDUpgrade.BdProcess.Kill();
+                        myBDUpgrade.BdProcess.WaitForExit();
                     }
                 }
             }

@@ -71,6 +71,10 @@ namespace SPARKPCSoftLoader
 				startInfo.Verb = "runas";
 				startInfo.CreateNoWindow = false;
             }
+            if (BdProcess != null)
+            {
+                BdProcess.Dispose();
+            }
             BdProcess = new Process();
             BdProcess.StartInfo = startInfo;
 

@@ -24,5 +24,32 @@ namespace SPARKPCSoftLoader.Tests
                 form.Close();
             }
         }
+
+        [Fact]
+        public void StartWithNoPortSelectedGoesOnToTheFirmware()
+        {
+            using (MainForm form = new MainForm())
+            {
+                form.Show();
+                ((ComboBox)form.Controls.Find("comboBox_Port", true)[0]).SelectedIndex = -1;
+                string shown = null;
+                Timer closer = new Timer { Interval = 100, Enabled = true };
+                closer.Tick += (sender, e) =>
+                {
+                    Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(open => open != form);
+                    if (dialog != null)
+                    {
+                        shown = dialog.Text;
+                        dialog.Close();
+                    }
+                };
+
+                ((Button)form.Controls.Find("button_start", true)[0]).PerformClick();
+
+                closer.Dispose();
+                Assert.Equal("FenbeDex error", shown);
+                form.Close();
+            }
+        }
     }
 }
