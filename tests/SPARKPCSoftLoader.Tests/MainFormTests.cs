@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 namespace SPARKPCSoftLoader.Tests
@@ -28,6 +30,13 @@ namespace SPARKPCSoftLoader.Tests
         [Fact]
         public void StartWithNoPortSelectedGoesOnToTheFirmware()
         {
+            // The saved package is one that does not exist, so gzip fails on it whatever package
+            // this machine last chose.
+            using (RegistryKey saved = Registry.CurrentUser.CreateSubKey(@"Software\GARVIRO\PM700"))
+            {
+                saved.SetValue("path", Path.GetTempPath());
+                saved.SetValue("name", "missing-package.bin");
+            }
             using (MainForm form = new MainForm())
             {
                 form.Show();
