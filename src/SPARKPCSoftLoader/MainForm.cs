@@ -85,7 +85,7 @@ namespace SPARKPCSoftLoader
         int timerIntervalReboot_MSL = 2400;                                   /*Time interval associated to progress bar for end upgrade in MSL upgrade (ms) */
         const int subevtPositi = 3;                                           /*Index of the option state in the options answer */
         const int subevtLastMonth = 51;                                       /*Index of the firmware end month in the options answer */
-        const int subcommandType = 6;                                         /*Index of the power source in the power answer */
+        const int subPowerSource = 6;                                         /*Index of the power source in the power answer */
         const int subPowerRemainingBatteryCapacity = 9;                       /*Index of the remaining battery capacity in the power answer */
         const int subAUTTSTST1 = 6;                                           /*Index of the first autotest status in the autotest answer */
         const int subAUTTSTST2 = 7;                                           /*Index of the second autotest status in the autotest answer */
@@ -818,7 +818,7 @@ namespace SPARKPCSoftLoader
                 // The power source byte splits the flow in two. Below 50, the remaining capacity
                 // is checked and only the link warning is shown. From 50 up, the capacity is not
                 // checked and the warning also names the power cable.
-                if (commands.Answer[subcommandType] < 50)
+                if (commands.Answer[subPowerSource] < 50)
                 {
                     // Below 20 percent the user is only asked. Answering Yes carries on with the
                     // upgrade on the low battery.
