@@ -121,7 +121,7 @@ namespace SPARKPCSoftLoader
         /// <summary>
         /// Dot animation step, cycling through 0, 1 and 2.
         /// </summary>
-        int counterEndUpgradeDiplay = 0;
+        int counterEndUpgradeDisplay = 0;
         string temporaryFolder = "";
         string LogFileName = "";
         string LogFilePath = "";
@@ -996,7 +996,7 @@ namespace SPARKPCSoftLoader
                 // 1500 ticks of timer_waitEnd at 1 s each give the GNSS-only upgrade 25 minutes
                 // before timeout.
                 counterEndUpgrade = 1500;
-                counterEndUpgradeDiplay = 0;
+                counterEndUpgradeDisplay = 0;
 
                 //---------------------------------------------------------------
                 // Initialize progress bar
@@ -1062,28 +1062,28 @@ namespace SPARKPCSoftLoader
                         if (messageSpark.Contains("\r\n"))
                         {
                             int indexSubstring = messageSpark.IndexOf("\r\n") + 2;
-                            string SubstringiMessageSpark = "";
+                            string substringMessageSpark = "";
                             if (indexSubstring == messageSpark.Length)
                             {
-                                SubstringiMessageSpark = messageSpark;
+                                substringMessageSpark = messageSpark;
                                 messageSpark = "";
                             }
                             else if (messageSpark.Contains("Erase complete") && messageSpark.Contains("program..."))
                             {
-                                SubstringiMessageSpark = messageSpark;
+                                substringMessageSpark = messageSpark;
                                 messageSpark = "";
                             }
                             else if (messageSpark.Contains("Next") && messageSpark.Contains("End"))
                             {
-                                SubstringiMessageSpark = messageSpark;
+                                substringMessageSpark = messageSpark;
                                 messageSpark = "";
                             }
                             else
                             {
-                                SubstringiMessageSpark = messageSpark.Substring(0, indexSubstring);
+                                substringMessageSpark = messageSpark.Substring(0, indexSubstring);
                                 messageSpark = messageSpark.Substring(indexSubstring, messageSpark.Length - indexSubstring);
                             }
-                            SetDataReceived(SubstringiMessageSpark);
+                            SetDataReceived(substringMessageSpark);
                         }
                     }
                     catch
@@ -1299,7 +1299,7 @@ namespace SPARKPCSoftLoader
                         // 1800 ticks give 30 minutes for the GNSS phase after MSL. This also
                         // covers the 60 s reboot wait inside the BD worker.
                         counterEndUpgrade = 1800;
-                        counterEndUpgradeDiplay = 0;
+                        counterEndUpgradeDisplay = 0;
 
                         //---------------------------------------------------------------
                         // Initialize progress bar
@@ -1357,20 +1357,20 @@ namespace SPARKPCSoftLoader
 
                     // The dots cycle through 0, 1 and 2, changing each second while an upgrade is
                     // in progress.
-                    if (counterEndUpgradeDiplay == 0)
+                    if (counterEndUpgradeDisplay == 0)
                     {
                         label_upgradeState.Text = string.Format("{0} upgrade is ongoing.  ", name);
-                        counterEndUpgradeDiplay = 1;
+                        counterEndUpgradeDisplay = 1;
                     }
-                    else if (counterEndUpgradeDiplay == 1)
+                    else if (counterEndUpgradeDisplay == 1)
                     {
                         label_upgradeState.Text = string.Format("{0} upgrade is ongoing.. ", name);
-                        counterEndUpgradeDiplay = 2;
+                        counterEndUpgradeDisplay = 2;
                     }
-                    else if (counterEndUpgradeDiplay == 2)
+                    else if (counterEndUpgradeDisplay == 2)
                     {
                         label_upgradeState.Text = string.Format("{0} upgrade is ongoing...", name);
-                        counterEndUpgradeDiplay = 0;
+                        counterEndUpgradeDisplay = 0;
                     }
                 }
             }
@@ -2070,7 +2070,7 @@ namespace SPARKPCSoftLoader
                     // timer_waitEnd ticks every 1000 ms, so 300 ticks give the MSL transfer 5
                     // minutes before it is reported as failed.
                     counterEndUpgrade = 300;
-                    counterEndUpgradeDiplay = 0;
+                    counterEndUpgradeDisplay = 0;
 
                     //---------------------------------------------------------------
                     // Initialize progress bar

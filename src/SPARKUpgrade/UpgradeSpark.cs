@@ -189,14 +189,14 @@ namespace SPARKUpgrade
 			// whole stream is copied whatever size the chunks come in.
 			byte[] buffer = new byte[4096];
 			int bytesRead;
-			long outputFileLenght = 0;
+			long outputFileLength = 0;
 			do
 			{
 				bytesRead = streamFromGZIP.Read(buffer, 0, 4096);
 				if (bytesRead > 0)
 				{
 					outputFileStreamWriter.Write(buffer, 0, bytesRead);
-					outputFileLenght += bytesRead;
+					outputFileLength += bytesRead;
 				}
 			} 
 			while (bytesRead != 0) ;
@@ -212,7 +212,7 @@ namespace SPARKUpgrade
 
             // An empty output counts as failure, because gzip writes nothing to standard output
             // when the input cannot be decompressed.
-            if (outputFileLenght == 0 || gzipExitCode == 1)
+            if (outputFileLength == 0 || gzipExitCode == 1)
             {
                 return false;
             }
@@ -384,7 +384,7 @@ namespace SPARKUpgrade
         /// already placed the leading ':' in bytes, with i as the fill count. Returns false when a
         /// line does not fit in the buffer or when the input ends before the block is complete.
         /// </summary>
-        bool ParseMSLPart(Stream inputFileStream, Stream MSLFileLStream, ref byte[] bytes, ref int i)
+        bool ParseMSLPart(Stream inputFileStream, Stream MSLFileStream, ref byte[] bytes, ref int i)
         {
             int j = -1;
 
@@ -407,7 +407,7 @@ namespace SPARKUpgrade
             i++;
 
             
-            MSLFileLStream.Write(bytes, 0, i);
+            MSLFileStream.Write(bytes, 0, i);
 
             while(true)
             {
@@ -438,7 +438,7 @@ namespace SPARKUpgrade
                 bytes[i] = (byte)j;
                 i++;
 
-                MSLFileLStream.Write(bytes, 0, i);
+                MSLFileStream.Write(bytes, 0, i);
             }
 
             i = 0;
@@ -460,7 +460,7 @@ namespace SPARKUpgrade
                 i++;
             }
 
-            MSLFileLStream.Write(bytes, 0, i);
+            MSLFileStream.Write(bytes, 0, i);
 
 
             return true;

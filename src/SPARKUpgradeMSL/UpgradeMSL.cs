@@ -57,7 +57,7 @@ namespace SPARKUpgradeMSL
         /// </summary>
         public UpgradeMSL.UpgradeState SetDataReceived(string text, SerialPort serialPort, ref UpgradeSpark sparkUpgrade, TextWriter log)
         {
-            string mssage = null;
+            string message = null;
 
             // Look for the string starting beginng with SPARK
             if (!enterInBootloader)
@@ -87,7 +87,7 @@ namespace SPARKUpgradeMSL
 
                     // This counting pass reads the reader to its end, so the stream has to be
                     // rewound before any line can be sent.
-                    while ((mssage = upgradeFileStream.ReadLine()) != null)
+                    while ((message = upgradeFileStream.ReadLine()) != null)
                         totalLineCount++;
 
                     // StreamReader buffers ahead of the base stream, so seeking the stream alone
@@ -98,10 +98,10 @@ namespace SPARKUpgradeMSL
                     upgradeFileStream.BaseStream.Position = 0;
 
                     // Send first line
-                    if ((mssage = upgradeFileStream.ReadLine()) != null)
+                    if ((message = upgradeFileStream.ReadLine()) != null)
                     {
                         // Send message
-                        serialPort.WriteLine(mssage);
+                        serialPort.WriteLine(message);
 
                         lineCount++;
                     }
@@ -124,9 +124,9 @@ namespace SPARKUpgradeMSL
                 if (text.Contains("Next"))
                 {
                     // Get the new message
-                    if ((mssage = upgradeFileStream.ReadLine()) != null)
+                    if ((message = upgradeFileStream.ReadLine()) != null)
                     {
-                        serialPort.WriteLine(mssage);
+                        serialPort.WriteLine(message);
                         lineCount++;
                     }
 
