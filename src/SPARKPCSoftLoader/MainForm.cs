@@ -1103,10 +1103,9 @@ namespace SPARKPCSoftLoader
          */
         private void upgradeFile_button_Click(object sender, EventArgs e)
         {
-            DialogResult dialogResult;
             // The chosen file is stored in the FileOk handler, which runs only when the user
             // confirms a file.
-            dialogResult = openFileDialog_UpgradeFile.ShowDialog();
+            openFileDialog_UpgradeFile.ShowDialog();
         }
 
         /*! \fn private void timer_powerButtonPressed_Tick(object sender, EventArgs e)
@@ -1897,7 +1896,7 @@ namespace SPARKPCSoftLoader
                             // Same scaling as the MSL-only case, but over 12 elements instead of
                             // 75. For example, 12 × 500 / 2000 gives 3. The MSL phase of a
                             // combined upgrade therefore fills only the first 12 of the 100 steps.
-                            int tempPBV = progressBar_upgrade.Value = (progressBarElementsMSL_MSLBD * myMSLUpgrade.LineCount) / myMSLUpgrade.TotalLineCount;
+                            int tempPBV = (progressBarElementsMSL_MSLBD * myMSLUpgrade.LineCount) / myMSLUpgrade.TotalLineCount;
                             if (tempPBV == 0)
                             {
                                 progressBar_upgrade.Value = 1;
