@@ -32,14 +32,18 @@ namespace SPARKPCSoftLoader.Tests
         {
             // The saved package is one that does not exist, so gzip fails on it whatever package
             // this machine last chose.
-            using (RegistryKey saved = Registry.CurrentUser.CreateSubKey(@"Software\GARVIRO\PM700"))
-            {
-                saved.SetValue("path", Path.GetTempPath());
-                saved.SetValue("name", "missing-package.bin");
-            }
+            RegistryKey saved = Registry.CurrentUser.CreateSubKey(@"Software\GARVIRO\PM700");
+            object path = saved.GetValue("path", @"C:\"), name = saved.GetValue("name", "");
+            saved.SetValue("path", Path.GetTempPath());
+            saved.SetValue("name", "missing-package.bin");
+            saved.SetValue("port", saved.GetValue("port", "COM1"));
             using (MainForm form = new MainForm())
             {
                 form.Show();
+                // The form has read the saved package: the machine's own choice goes back.
+                saved.SetValue("path", path);
+                saved.SetValue("name", name);
+                saved.Close();
                 ((ComboBox)form.Controls.Find("comboBox_Port", true)[0]).SelectedIndex = -1;
                 string shown = null;
                 Timer closer = new Timer { Interval = 100, Enabled = true };
