@@ -19,7 +19,7 @@ namespace SPARKPCSoftLoader.Tests
         [DllImport("libc")] static extern int posix_openpt(int flags);
         [DllImport("libc")] static extern int grantpt(int fd);
         [DllImport("libc")] static extern int unlockpt(int fd);
-        [DllImport("libc")] static extern IntPtr ptsname(int fd);
+        [DllImport("libc")] static extern int ptsname_r(int fd, StringBuilder name, IntPtr length);
         [DllImport("libc")] static extern int read(int fd, byte[] buffer, IntPtr count);
         [DllImport("libc")] static extern int write(int fd, byte[] buffer, IntPtr count);
         [DllImport("libc")] static extern int close(int fd);
@@ -32,7 +32,11 @@ namespace SPARKPCSoftLoader.Tests
             master = posix_openpt(O_RDWR | O_NOCTTY | O_NONBLOCK);
             grantpt(master);
             unlockpt(master);
-            Port = new SerialPort(Marshal.PtrToStringAnsi(ptsname(master)), 115200);
+            // ptsname_r, as test classes make their lines at the same time and ptsname's one
+            // buffer would hand a class the slave of another's line.
+            StringBuilder slave = new StringBuilder(64);
+            ptsname_r(master, slave, (IntPtr)slave.Capacity);
+            Port = new SerialPort(slave.ToString(), 115200);
             Port.NewLine = "\r\n";
             if (open)
                 Port.Open();
