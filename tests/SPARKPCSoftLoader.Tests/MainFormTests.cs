@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -10,6 +11,16 @@ namespace SPARKPCSoftLoader.Tests
 {
     public class MainFormTests
     {
+        [DllImport("libX11")] static extern IntPtr XOpenDisplay(IntPtr name);
+
+        // Xvfb resets when its last client leaves, and GDI+ opens and closes a display just
+        // before the first form opens its own, which now and then meets that reset and fails. A
+        // display held open for the tests keeps the server from resetting.
+        static MainFormTests()
+        {
+            XOpenDisplay(IntPtr.Zero);
+        }
+
         [Fact]
         public void ShownFormHasLogoIconVersionAndWholePortNames()
         {
