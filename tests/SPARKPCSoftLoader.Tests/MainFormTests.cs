@@ -42,7 +42,8 @@ namespace SPARKPCSoftLoader.Tests
         public void StartWithNoPortSelectedGoesOnToTheFirmware()
         {
             // The saved package is one that does not exist, so gzip fails on it whatever package
-            // this machine last chose.
+            // this machine last chose. The form reads all three values once the key exists, so a
+            // new key gets the form's own default port too.
             RegistryKey saved = Registry.CurrentUser.CreateSubKey(@"Software\GARVIRO\PM700");
             object path = saved.GetValue("path", @"C:\"), name = saved.GetValue("name", "");
             saved.SetValue("path", Path.GetTempPath());
